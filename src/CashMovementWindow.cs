@@ -14,7 +14,7 @@ public sealed class CashMovementWindow : DialogBase
 
     public string Reason => _reason.Text.Trim();
 
-    public CashMovementWindow(string shopName, long inDrawerCents) : base("Cash in / out", 420)
+    public CashMovementWindow(long inDrawerCents, List<string> reasons, bool blindClose) : base("Cash in / out", 420)
     {
         Heading("Cash in / out");
         var outb = Add(new RadioButton { Content = "Cash out — remove a note", GroupName = "ct" });
@@ -27,9 +27,9 @@ public sealed class CashMovementWindow : DialogBase
         var quick = new List<Button>();
         foreach (long n in new long[] { 5_000, 10_000, 20_000 })
             quick.Add(Btn((n / 100m).ToString("0.00"), false, (_, _) => amount.Text = (n / 100m).ToString("0.00")));
-        Row(quick.ToArray());
+        FooterStart(quick.ToArray());
 
-        ComboBox reason = Add(new ComboBox { IsEditable = true, Margin = new Thickness(0, 0, 0, 8) });
+        ComboBox reason = Add(new ComboBox { ItemsSource = reasons, IsEditable = reasons.Count == 0, Margin = new Thickness(0, 0, 0, 8) });
         _reason = reason;
 
         TextBlock error = Add(new TextBlock { Foreground = System.Windows.Media.Brushes.Firebrick });
@@ -39,7 +39,7 @@ public sealed class CashMovementWindow : DialogBase
             {
                 long? cents = Pos.ParseCents(amount.Text);
                 if (cents is null or <= 0) { error.Text = "Enter an amount, e.g. 100.00"; return; }
-                if (Type != "PAYIN" && cents > inDrawerCents) { error.Text = "More than the cash in the drawer."; return; }
+                if (Type != "PAYIN" && !blindClose && cents > inDrawerCents) { error.Text = "More than the cash in the drawer."; return; }
                 if (!_reason.IsEditable && Reason.Length == 0) { error.Text = "Choose a reason."; return; }
                 if (Type == "PAYOUT" && Reason.Length == 0) { error.Text = "Write what was paid."; return; }
                 AmountCents = cents.Value;

@@ -178,12 +178,12 @@ public abstract class DialogBase : Window
         _footer.Visibility = Visibility.Visible;
     }
 
-    protected void Line(string label, string value, bool bold = false, System.Windows.Media.Brush? color = null)
+    protected void Line(string label, string value, bool bold = false, System.Windows.Media.Brush? brush = null)
     {
         var dp = new DockPanel { Margin = new Thickness(0, bold ? 8 : 3, 0, 3) };
         var l = new TextBlock { Text = label, FontSize = bold ? 15 : 14, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal, Foreground = bold ? TextBrush : MutedBrush, VerticalAlignment = VerticalAlignment.Center };
         DockPanel.SetDock(l, Dock.Left);
-        var v = new TextBlock { Text = value, FontSize = bold ? 17 : 14, FontWeight = bold ? FontWeights.Bold : FontWeights.SemiBold, Foreground = color ?? TextBrush };
+        var v = new TextBlock { Text = value, FontSize = bold ? 17 : 14, FontWeight = bold ? FontWeights.Bold : FontWeights.SemiBold, Foreground = brush ?? TextBrush };
         DockPanel.SetDock(v, Dock.Right);
         dp.Children.Add(v);
         dp.Children.Add(l);

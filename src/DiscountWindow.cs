@@ -18,29 +18,25 @@ public sealed class DiscountWindow : DialogBase
 
     public string? ApproverId { get; private set; }
 
-    public DiscountWindow(List<CartLine> cart, int limitBps, string title = "Discount",
-                          bool allowReason = false)
+    public DiscountWindow(List<CartLine> cart, Discount? current, string currentReason, int limitBps,
+                          List<string> reasons, string title = "Discount")
         : base(title, 420)
     {
         Heading(title);
         var pct = Add(new RadioButton { Content = "%", IsChecked = true, GroupName = title });
         RadioButton value = Add(new RadioButton { Content = "RM (amount)", GroupName = title });
         TextBox box = Add(new TextBox { Margin = new Thickness(0, 0, 0, 8), ToolTip = "e.g. 5 (%) or 2.50 (RM)" });
-        // Discount reason: an editable combo of common reasons.
-        ComboBox? reason = null;
-        if (allowReason)
+        // Discount reason: an editable combo of the shop's reasons, or of common ones where it sends none.
+        var offered = reasons.Count > 0 ? reasons : new List<string> { "Promotion", "Damaged item", "Goodwill", "Price match",
+                                                                        "Staff", "Loyalty", "Quantity break", "Other" };
+        _reason = Add(new ComboBox
         {
-            reason = Add(new ComboBox
-            {
-                IsEditable = true,
-                ItemsSource = new[] { "Promotion", "Damaged item", "Goodwill", "Price match",
-                                      "Staff", "Loyalty", "Quantity break", "Other" },
-                Text = "Promotion",
-                Margin = new Thickness(0, 0, 0, 8),
-                ToolTip = "Reason for this discount",
-            });
-        }
-        _reason = reason!;
+            IsEditable = true,
+            ItemsSource = offered,
+            Text = currentReason.Length > 0 ? currentReason : offered[0],
+            Margin = new Thickness(0, 0, 0, 8),
+            ToolTip = "Reason for this discount",
+        });
         TextBlock hint = Add(new TextBlock { Foreground = System.Windows.Media.Brushes.SlateGray, Margin = new Thickness(0, 0, 0, 6) });
         TextBlock idLabel = Add(new TextBlock { Text = "Manager's Employee ID", Margin = new Thickness(0, 4, 0, 4), Visibility = Visibility.Collapsed });
         TextBox managerId = Add(new TextBox { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 8), ToolTip = "Their employee ID — not their email or phone" });
@@ -63,7 +59,7 @@ public sealed class DiscountWindow : DialogBase
                 if (v is null || (bps && v > 10_000)) invalid = true;
                 else if (v > 0) parsed = new Discount(bps, v.Value);
             }
-            var totals = Pos.PriceCart(cart, parsed);
+            var totals = Pos.PriceCart(cart, parsed, true, 0, 0);
             over = !invalid && totals.Discount * 10_000 > totals.Subtotal * limitBps;
             managerId.Visibility = idLabel.Visibility = pin.Visibility = pinLabel.Visibility =
                 over ? Visibility.Visible : Visibility.Collapsed;
@@ -76,6 +72,12 @@ public sealed class DiscountWindow : DialogBase
         box.TextChanged += (_, _) => Preview();
         pct.Checked += (_, _) => Preview();
         value.Checked += (_, _) => Preview();
+        // The discount already on the sale, ready to change.
+        if (current is not null)
+        {
+            value.IsChecked = !current.Percent;
+            box.Text = (current.Value / 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+        }
 
         Row(Btn("Cancel", false, (_, _) => DialogResult = false),
             Btn("Close", false, (_, _) => { Result = null; DialogResult = true; }),

@@ -61,7 +61,7 @@ public static class Receipts
     }
 
     /// A plain labelled slip on the same 32-column paper as the receipt.
-    public static string Simple(string shop, string title, IEnumerable<(string Label, string Value)> lines)
+    public static string Simple(string shop, string title, params IEnumerable<(string Label, string Value)> lines)
     {
         var b = new System.Text.StringBuilder();
         b.AppendLine(C(shop));

@@ -27,7 +27,7 @@ namespace VelveNia
 	// promo accumulator and the names of the applied promos).
 	public sealed class CartLine
 	{
-		public CartLine(Product product, int qty, long? priceCents = null)
+		public CartLine(Product product, int qty = 1, long? priceCents = null)
 			=> (Product, Qty, PriceCents, PromoNames) = (product, qty, priceCents, "");
 		public Product Product { get; }
 		public int Qty { get; set; }

@@ -1419,6 +1419,41 @@ public partial class MainWindow : Window
     private Totals CurrentTotals(bool cash, IEnumerable<Split>? splits = null) =>
         Pos.PriceCart(_cart, _discount, cash, _serviceOn ? ServiceBps : 0, (splits ?? []).Sum(s => s.AmountCents));
 
+    /// <summary>
+    /// Asks the server which promotions the cart earns and shows them on its lines. The cart as
+    /// last priced is kept, so the same cart is never asked twice. Offline, the lines keep what
+    /// they had: the server prices the sale at checkout anyway.
+    /// </summary>
+    private async Task RefreshPromos()
+    {
+        var body = new JsonObject
+        {
+            ["lines"] = new JsonArray([.. _cart.Select(l => (JsonNode?)new JsonObject
+            {
+                ["productId"] = l.Product.Id,
+                ["qty"] = l.Qty,
+                ["priceCents"] = l.PriceCents
+            })]),
+            ["customerId"] = _customer?.Id
+        };
+        var key = body.ToJsonString();
+        if (key == _promoKey) return;
+        if (_cart.Count == 0) { _promoKey = key; return; }
+        try
+        {
+            var priced = (await _api.Post("/api/v1/cart/price", body))["lines"] as JsonArray ?? [];
+            foreach (var line in _cart)
+            {
+                var promo = priced.FirstOrDefault(p => Pos.Str(p, "productId") == line.Product.Id);
+                line.Promo = Pos.Long(promo, "promoCents");
+                line.PromoNames = Pos.Str(promo, "promoNames") ?? "";
+            }
+            _promoKey = key;
+            RenderCart();
+        }
+        catch (ApiException) { /* offline: the lines keep their promotions */ }
+    }
+
     private void OpenDiscount()
     {
         if (_cart.Count == 0) return;

@@ -24,7 +24,9 @@ public static class Updater
     {
         try
         {
-            var json = await Http.GetStringAsync("https://zps.ixrovia.example/api/v1/app/latest?platform=windows");
+            // JALVIZO_UPDATES points the check at another release channel (the stand-in in stubs/PosServer).
+            var channel = Environment.GetEnvironmentVariable("JALVIZO_UPDATES") ?? "https://zps.ixrovia.example";
+            var json = await Http.GetStringAsync(channel + "/api/v1/app/latest?platform=windows");
             var node = System.Text.Json.Nodes.JsonNode.Parse(json)!;
             var info = new UpdateInfo(Pos.Str(node, "version") ?? "", Pos.Str(node, "url") ?? "",
                                       Pos.Long(node, "size"), Pos.Str(node, "sha256") ?? "");

@@ -59,7 +59,8 @@ public sealed class Api
 {
     public static readonly string Version =
         Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "2.0.0";
-    public const string Base = "https://pos-api.example";
+    // JALVIZO_API points the till at another server (the stand-in in stubs/PosServer).
+    public static readonly string Base = Environment.GetEnvironmentVariable("JALVIZO_API") ?? "https://pos-api.example";
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
     SecureStore hw;
     public Api(SecureStore store) { hw = store; }
