@@ -60,4 +60,20 @@ app.MapGet("/api/v1/customers", (HttpContext c, string? q) => Signed(c, _ => sto
 app.MapPost("/api/v1/customers", (HttpContext c, JsonObject b) => Signed(c, e => store.AddCustomer(e, b)));
 app.MapGet("/api/v1/price-check", (HttpContext c, string? q, string? id) => Signed(c, _ => store.PriceCheck(q, id)));
 
+// Back office
+app.MapGet("/api/v1/sales", (HttpContext c, string? date, string? q) => Signed(c, e => store.Sales(e, date, q)));
+app.MapGet("/api/v1/sales/{id}", (HttpContext c, string id) => Signed(c, e => store.SaleDetail(e, id)));
+app.MapPost("/api/v1/sales/{id}/void", (HttpContext c, string id, JsonObject b) => Signed(c, e => store.Void(e, id, b)));
+app.MapPost("/api/v1/sales/{id}/refund", (HttpContext c, string id, JsonObject b) => Signed(c, e => store.RefundSale(e, id, b)));
+app.MapGet("/api/v1/stock", (HttpContext c, int? low, string? q) => Signed(c, e => store.Stock(e, low == 1, q)));
+app.MapPost("/api/v1/stock/{id}", (HttpContext c, string id, JsonObject b) => Signed(c, e => store.AdjustStock(e, id, b)));
+app.MapGet("/api/v1/eod", (HttpContext c, string? date) => Signed(c, e => store.Eod(e, date)));
+app.MapPost("/api/v1/eod", (HttpContext c, JsonObject b) => Signed(c, e => store.CloseDay(e, b)));
+
+// Release channel: installers dropped into the releases folder beside the stand-in
+var releases = Path.Combine(builder.Environment.ContentRootPath, "releases");
+app.MapGet("/api/v1/app/latest", (HttpContext c) => Answer(() => Store.Latest(releases, BaseUrl(c))));
+app.MapGet("/releases/{file}", (string file) => File.Exists(Path.Combine(releases, Path.GetFileName(file)))
+    ? Results.File(Path.Combine(releases, Path.GetFileName(file)), "application/octet-stream") : Results.NotFound());
+
 app.Run();

@@ -35,7 +35,7 @@ public sealed class SaleItem
     public required string Id, ProductId, Name;
     public string? Detail;
     public int Qty, RefundedQty;
-    public long UnitCents, TotalCents, PaidCents;
+    public long UnitCents, TotalCents, PaidCents, RefundedCents;
 }
 
 public sealed class Payment
@@ -422,7 +422,8 @@ public sealed partial class Store
         if (points > 0 && (customer == null || customer.Long("loyaltyPoints") < points))
             throw new PosError(422, "POINTS", "The customer does not have that many points.");
 
-        var t = Pos.PriceCart(cart, discount, method == "CASH", b.Bool("serviceCharge") ? (int)Shop.Long("serviceChargeBps") : 0, splits.Sum(s => s.AmountCents));
+        int serviceBps = b.Bool("serviceCharge") ? (int)Shop.Long("serviceChargeBps") : 0;
+        var t = Pos.PriceCart(cart, discount, method == "CASH", serviceBps, splits.Sum(s => s.AmountCents));
         if (t.Due <= 0) throw new PosError(422, "SPLIT_TOO_LARGE", "Split payments cover the whole bill. Remove one.");
         long? tendered = method == "CASH" ? b["tenderedCents"] is JsonValue ? b.Long("tenderedCents") : t.Due : null;
         if (tendered < t.Due) throw new PosError(422, "TENDER_SHORT", $"Cash received is short of {Pos.Money(t.Due)}.");
@@ -444,9 +445,10 @@ public sealed partial class Store
             });
             MoveStock(l.Product.Id, -l.Qty);
         }
-        // What each line paid of the total, for refunds: shared by line amount, the rest on the largest.
-        long lineSum = sale.Items.Sum(i => i.TotalCents);
-        foreach (var i in sale.Items) i.PaidCents = lineSum > 0 ? t.BeforeRounding * i.TotalCents / lineSum : 0;
+        // What each line paid of the total, for refunds: shared by the line's amount with its own SST
+        // and the service charge, the rest on the largest.
+        var weights = cart.Select(l => (l.Unit * l.Qty - Math.Min(l.Promo, l.Unit * l.Qty)) * (10_000L + l.Product.TaxRateBps + serviceBps)).ToList();
+        for (int n = 0; n < cart.Count; n++) sale.Items[n].PaidCents = weights.Sum() > 0 ? t.BeforeRounding * weights[n] / weights.Sum() : 0;
         if (sale.Items.Count > 0) sale.Items.MaxBy(i => i.TotalCents)!.PaidCents += t.BeforeRounding - sale.Items.Sum(i => i.PaidCents);
 
         sale.Payments.AddRange(splits.Select(s => new Payment { Method = s.Method, AmountCents = s.AmountCents }));
