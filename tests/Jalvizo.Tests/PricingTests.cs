@@ -23,4 +23,27 @@ public class PricingTests
         Assert.Equal(2520, t.Total);
         Assert.Equal(1520, t.Due);
     }
+
+    [Fact]
+    public void Promotions_and_an_amount_discount_never_take_a_line_or_the_sale_below_zero_and_only_cash_is_rounded()
+    {
+        var cart = new List<CartLine> { new(Item("A", 500, 1000)) { Promo = 900 }, new(Item("B", 1003, 0)) };
+
+        var card = Pos.PriceCart(cart, new Discount(false, 5000), cash: false, serviceChargeBps: 0, otherTendersCents: 0);
+
+        Assert.Equal(500, card.Promo);           // the promo is held to the line's own amount
+        Assert.Equal(1003, card.Subtotal);
+        Assert.Equal(1003, card.Discount);       // an amount above the subtotal takes the subtotal
+        Assert.Equal((0L, 0L, 0L), (card.Tax, card.Total, card.Rounding));
+    }
+
+    [Fact]
+    public void Split_that_covers_the_bill_leaves_nothing_due_and_nothing_to_round()
+    {
+        var cart = new List<CartLine> { new(Item("A", 1002, 0)) };
+
+        var t = Pos.PriceCart(cart, null, cash: true, serviceChargeBps: 0, otherTendersCents: 1002);
+
+        Assert.Equal((0L, 0L, 1002L), (t.Rounding, t.Due, t.Total));
+    }
 }
