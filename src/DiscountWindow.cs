@@ -59,7 +59,7 @@ public sealed class DiscountWindow : DialogBase
                 if (v is null || (bps && v > 10_000)) invalid = true;
                 else if (v > 0) parsed = new Discount(bps, v.Value);
             }
-            var totals = Pos.PriceCart(cart, parsed, true, 0, 0);
+            var totals = Pos.PriceCart(cart, parsed);
             over = !invalid && totals.Discount * 10_000 > totals.Subtotal * limitBps;
             managerId.Visibility = idLabel.Visibility = pin.Visibility = pinLabel.Visibility =
                 over ? Visibility.Visible : Visibility.Collapsed;

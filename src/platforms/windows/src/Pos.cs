@@ -30,8 +30,8 @@ public static class Pos
     /// Each line's tax is <c>round(taxable × rate / 10000)</c>, where taxable is the line net of its
     /// promo and of its share of the discount. Cash payments round the amount due to 5 cents.
     /// </summary>
-    public static Totals PriceCart(List<CartLine> cart, Discount? discount, bool cash,
-        int serviceChargeBps, long otherTendersCents)
+    public static Totals PriceCart(List<CartLine> cart, Discount? discount, bool cash = true,
+        int serviceChargeBps = 0, long otherTendersCents = 0)
     {
         long promoCents = cart.Sum(l => Math.Clamp(l.Promo, 0L, l.Unit * l.Qty));
         // Gross lines net of knock-through promo — the discount base, taxable base, and tax pool.
