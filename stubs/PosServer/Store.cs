@@ -173,6 +173,7 @@ public sealed partial class Store
             ["clock"] = new JsonObject { ["state"] = clock.Item1, ["since"] = clock.Item2.ToString("o") },
             ["businessHours"] = Copy(_seed["businessHours"]),
             ["needsFloat"] = needsFloat,
+            ["subscription"] = new JsonObject(),   // no warning: billing is not part of this stand-in
             ["blindClose"] = rank.Bool("blindClose"),
             ["onlineEnabled"] = Shop.Bool("onlineEnabled"),
             ["discountLimitBps"] = rank.Long("discountLimitBps"),
