@@ -110,6 +110,11 @@ public sealed partial class Store
     string NextNumber(string prefix) => $"{prefix}-{DateTime.Now:yyMMdd}-{_next++:0000}";
     string OutletName(string id) => Arr(_seed, "outlets").First(o => o.Str("id") == id).Str("name")!;
     Shift? OpenShift(Employee e) => _shifts.FirstOrDefault(s => s.Open && s.EmployeeId == e.Id);
+    Employee? Staff(string? id) => _staff.GetValueOrDefault(id?.ToUpperInvariant() ?? "");
+    static string Token(string? authorization) => authorization?.StartsWith("Bearer ") == true ? authorization[7..] : "";
+    /// <summary>The promotions that name a product or its parent.</summary>
+    IEnumerable<JsonObject> PromosOf(string? id, string? parentId) => Arr(_seed, "promotions").Where(p =>
+        (p["products"] as JsonArray ?? []).Any(x => x?.GetValue<string>() is { } named && (named == id || named == parentId)));
     JsonObject? Customer(string? id) => _customers.FirstOrDefault(c => c.Str("id") == id);
     JsonObject Product(string? id) => _products.FirstOrDefault(p => p.Str("id") == id)
         ?? throw new PosError(404, "PRODUCT_NOT_FOUND", "That product is not in the catalogue.");
@@ -124,14 +129,13 @@ public sealed partial class Store
     /// <summary>The employee of a live session, or SIGN_IN_REQUIRED.</summary>
     public Employee SignedIn(string? authorization)
     {
-        var token = authorization?.StartsWith("Bearer ") == true ? authorization[7..] : "";
-        return _sessions.TryGetValue(token, out var s) ? _staff[s.EmployeeId]
+        return _sessions.TryGetValue(Token(authorization), out var s) ? _staff[s.EmployeeId]
             : throw new PosError(401, "SIGN_IN_REQUIRED", "Your session has ended. Sign in again.");
     }
 
     public JsonObject Login(JsonObject b)
     {
-        var e = _staff.GetValueOrDefault(b.Str("employeeId")?.ToUpperInvariant() ?? "");
+        var e = Staff(b.Str("employeeId"));
         if (e == null || e.Pin != b.Str("pin"))
             throw new PosError(401, "INVALID_LOGIN", "Wrong Employee ID or PIN.");
         var other = _sessions.Where(s => s.Value.EmployeeId == e.Id).ToList();
@@ -145,7 +149,7 @@ public sealed partial class Store
 
     public JsonObject Logout(string? authorization)
     {
-        _sessions.Remove(authorization?.StartsWith("Bearer ") == true ? authorization[7..] : "");
+        _sessions.Remove(Token(authorization));
         return [];
     }
 
@@ -300,7 +304,7 @@ public sealed partial class Store
     Employee Approve(Employee e, JsonObject b, Func<Employee, bool> may, string message)
     {
         if (may(e)) return e;
-        var approver = _staff.GetValueOrDefault(b.Str("approverId")?.ToUpperInvariant() ?? "");
+        var approver = Staff(b.Str("approverId"));
         if (approver?.ApprovalPin != null && approver.ApprovalPin == b.Str("approvalPin") && may(approver)) return approver;
         throw new PosError(403, "APPROVAL_REQUIRED", message);
     }
@@ -360,8 +364,7 @@ public sealed partial class Store
     {
         foreach (var line in cart)
         {
-            var promos = Arr(_seed, "promotions").Where(p => (customer != null || !p.Bool("memberOnly"))
-                && (p["products"] as JsonArray ?? []).Any(id => id?.GetValue<string>() is { } x && (x == line.Product.Id || x == line.Product.ParentId))).ToList();
+            var promos = PromosOf(line.Product.Id, line.Product.ParentId).Where(p => customer != null || !p.Bool("memberOnly")).ToList();
             line.Promo = promos.Sum(p => (long)Math.Round(line.Unit * line.Qty * p.Long("percentBps") / 10_000.0, MidpointRounding.AwayFromZero));
             line.PromoNames = string.Join(" + ", promos.Select(p => p.Str("name")));
         }
@@ -401,7 +404,7 @@ public sealed partial class Store
         if (b["staffPurchase"] is JsonObject staff)
         {
             if (!May(e, "counter", "staffPurchase")) throw new PosError(403, "FORBIDDEN", "Your ID cannot ring a staff purchase.");
-            var buyer = _staff.GetValueOrDefault(staff.Str("employeeId")?.ToUpperInvariant() ?? "");
+            var buyer = Staff(staff.Str("employeeId"));
             if (buyer == null || buyer.Pin != staff.Str("pin"))
                 throw new PosError(403, "STAFF_PIN", "The buying employee's ID or PIN is wrong.");
             if (buyer.Id == e.Id) throw new PosError(403, "OWN_STAFF_PURCHASE", "You cannot ring your own staff purchase.");
@@ -616,9 +619,7 @@ public sealed partial class Store
         answer["minAge"] = product.Long("minAge");
         answer["stockHere"] = family.Sum(StockHere);
         answer["variants"] = new JsonArray([.. variants.Select(v => (JsonNode?)Priced(v))]);
-        answer["offers"] = new JsonArray([.. Arr(_seed, "promotions")
-            .Where(p => (p["products"] as JsonArray ?? []).Any(x => x?.GetValue<string>() == product.Str("id") || x?.GetValue<string>() == product.Str("parentId")))
-            .Select(p => (JsonNode?)new JsonObject { ["name"] = p.Str("name"), ["summary"] = p.Str("summary"), ["memberOnly"] = p.Bool("memberOnly"), ["endsAt"] = p.Str("endsAt") })]);
+        answer["offers"] = new JsonArray([.. PromosOf(product.Str("id"), product.Str("parentId")).Select(p => (JsonNode?)new JsonObject { ["name"] = p.Str("name"), ["summary"] = p.Str("summary"), ["memberOnly"] = p.Bool("memberOnly"), ["endsAt"] = p.Str("endsAt") })]);
         answer["stockOther"] = new JsonArray([.. Arr(_seed, "outlets").Where(o => o.Str("id") != Outlet)
             .Select(o => (JsonNode?)new JsonObject { ["outlet"] = o.Str("name"), ["quantity"] = family.Sum(p => _stock[p.Str("id")!].GetValueOrDefault(o.Str("id")!)) })]);
         return new JsonObject { ["product"] = answer };
