@@ -58,6 +58,7 @@ public static class Updater
             done += n;
             if (total > 0) progress?.Report((double)done / total);
         }
+        await output.DisposeAsync(); // closed before it is checked, deleted or opened for its signature
 
         string hex = Convert.ToHexString(sha.GetHashAndReset());
         if (!hex.Equals(info.Sha256, StringComparison.OrdinalIgnoreCase))
