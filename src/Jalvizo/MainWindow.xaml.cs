@@ -1911,6 +1911,7 @@ public partial class MainWindow : Window
             await LoadCatalog(); // stock counts may have changed
             RenderProducts();
             RenderCart();
+            _me = await _api.Get("/api/v1/me"); // the drawer's expected cash now holds this sale
         });
         PayOverlay.Visibility = Visibility.Collapsed;
         if (sale == null) return;
