@@ -359,13 +359,14 @@ public sealed partial class Store
         return cart.Count > 0 ? cart : throw new PosError(400, "EMPTY_CART", "The cart is empty.");
     }
 
-    /// <summary>Sets each line's promotions; a member-only one needs a customer.</summary>
+    /// <summary>Sets each line's promotions, held to the line's own amount; a member-only one needs a customer.</summary>
     void Promote(List<CartLine> cart, JsonObject? customer)
     {
         foreach (var line in cart)
         {
             var promos = PromosOf(line.Product.Id, line.Product.ParentId).Where(p => customer != null || !p.Bool("memberOnly")).ToList();
-            line.Promo = promos.Sum(p => (long)Math.Round(line.Unit * line.Qty * p.Long("percentBps") / 10_000.0, MidpointRounding.AwayFromZero));
+            line.Promo = Math.Min(line.Unit * line.Qty,
+                promos.Sum(p => (long)Math.Round(line.Unit * line.Qty * p.Long("percentBps") / 10_000.0, MidpointRounding.AwayFromZero)));
             line.PromoNames = string.Join(" + ", promos.Select(p => p.Str("name")));
         }
     }
@@ -378,7 +379,7 @@ public sealed partial class Store
         {
             ["lines"] = new JsonArray([.. cart.Select(l => (JsonNode?)new JsonObject
             {
-                ["productId"] = l.Product.Id, ["promoCents"] = Math.Min(l.Promo, l.Unit * l.Qty), ["promoNames"] = l.PromoNames
+                ["productId"] = l.Product.Id, ["promoCents"] = l.Promo, ["promoNames"] = l.PromoNames
             })])
         };
     }
@@ -440,19 +441,19 @@ public sealed partial class Store
         };
         foreach (var l in cart)
         {
-            long promo = Math.Min(l.Promo, l.Unit * l.Qty);
             sale.Items.Add(new SaleItem
             {
                 Id = sale.Id + "-" + (sale.Items.Count + 1), ProductId = l.Product.Id, Name = l.Product.Name, Qty = l.Qty, UnitCents = l.Unit,
-                TotalCents = l.Unit * l.Qty - promo,
-                Detail = promo > 0 ? $"{l.PromoNames} -{Rm(promo)}" : l.PriceCents != null ? $"Price override, was {Rm(l.Product.PriceCents)}" : null
+                TotalCents = l.Unit * l.Qty - l.Promo,
+                Detail = l.Promo > 0 ? $"{l.PromoNames} -{Rm(l.Promo)}" : l.PriceCents != null ? $"Price override, was {Rm(l.Product.PriceCents)}" : null
             });
             MoveStock(l.Product.Id, -l.Qty);
         }
         // What each line paid of the total, for refunds: shared by the line's amount with its own SST
         // and the service charge, the rest on the largest.
-        var weights = cart.Select(l => (l.Unit * l.Qty - Math.Min(l.Promo, l.Unit * l.Qty)) * (10_000L + l.Product.TaxRateBps + serviceBps)).ToList();
-        for (int n = 0; n < cart.Count; n++) sale.Items[n].PaidCents = weights.Sum() > 0 ? t.BeforeRounding * weights[n] / weights.Sum() : 0;
+        var weights = cart.Select(l => (l.Unit * l.Qty - l.Promo) * (10_000L + l.Product.TaxRateBps + serviceBps)).ToList();
+        long whole = weights.Sum();
+        for (int n = 0; n < cart.Count; n++) sale.Items[n].PaidCents = whole > 0 ? t.BeforeRounding * weights[n] / whole : 0;
         if (sale.Items.Count > 0) sale.Items.MaxBy(i => i.TotalCents)!.PaidCents += t.BeforeRounding - sale.Items.Sum(i => i.PaidCents);
 
         sale.Payments.AddRange(splits.Select(s => new Payment { Method = s.Method, AmountCents = s.AmountCents }));
