@@ -453,8 +453,8 @@ public sealed partial class Store
         // and the service charge, the rest on the largest.
         var weights = cart.Select(l => (l.Unit * l.Qty - l.Promo) * (10_000L + l.Product.TaxRateBps + serviceBps)).ToList();
         long whole = weights.Sum();
-        for (int n = 0; n < cart.Count; n++) sale.Items[n].PaidCents = whole > 0 ? t.BeforeRounding * weights[n] / whole : 0;
-        if (sale.Items.Count > 0) sale.Items.MaxBy(i => i.TotalCents)!.PaidCents += t.BeforeRounding - sale.Items.Sum(i => i.PaidCents);
+        for (int n = 0; n < cart.Count; n++) sale.Items[n].PaidCents = whole > 0 ? t.Total * weights[n] / whole : 0;
+        if (sale.Items.Count > 0) sale.Items.MaxBy(i => i.TotalCents)!.PaidCents += t.Total - sale.Items.Sum(i => i.PaidCents);
 
         sale.Payments.AddRange(splits.Select(s => new Payment { Method = s.Method, AmountCents = s.AmountCents }));
         sale.Payments.Add(new Payment { Method = method, AmountCents = t.Due, TenderedCents = tendered, ChangeCents = tendered - t.Due });
