@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -83,7 +84,7 @@ public static class Updater
         if (mine is null) return; // we're unsigned ourselves: nothing to anchor against
 
         string? theirs = SignerSubject(installer);
-        bool ok = theirs is not null
+        bool ok = theirs is not null && SignatureTrusted(installer)
                && (IxroviaSubjects.Contains(mine) && IxroviaSubjects.Contains(theirs) || theirs == mine);
 
         if (!ok)
@@ -99,6 +100,43 @@ public static class Updater
         try { return X509Certificate.CreateFromSignedFile(file).Subject; }
         catch { return null; }
     }
+
+    // Authenticode: the file's signature matches its contents and chains to a root this PC trusts.
+    private static bool SignatureTrusted(string file)
+    {
+        IntPtr path = Marshal.StringToHGlobalUni(file), info = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
+        try
+        {
+            Marshal.StructureToPtr(new WINTRUST_FILE_INFO { cbStruct = Marshal.SizeOf<WINTRUST_FILE_INFO>(), pcwszFilePath = path }, info, false);
+            var data = new WINTRUST_DATA { cbStruct = Marshal.SizeOf<WINTRUST_DATA>(), dwUIChoice = 2 /* no UI */, dwUnionChoice = 1 /* file */, pFile = info };
+            var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+        }
+        catch { return false; }
+        finally { Marshal.FreeHGlobal(info); Marshal.FreeHGlobal(path); }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WINTRUST_FILE_INFO
+    {
+        public int cbStruct;
+        public IntPtr pcwszFilePath, hFile, pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WINTRUST_DATA
+    {
+        public int cbStruct;
+        public IntPtr pPolicyCallbackData, pSIPClientData;
+        public int dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+        public IntPtr pFile;
+        public int dwStateAction;
+        public IntPtr hWVTStateData, pwszURLReference;
+        public int dwProvFlags, dwUIContext;
+        public IntPtr pSignatureSettings;
+    }
+
+    [DllImport("wintrust.dll")] private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WINTRUST_DATA data);
 
     /// <summary>Run the installer silently.</summary>
     public static void Install(string installer)
