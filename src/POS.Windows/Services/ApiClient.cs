@@ -49,9 +49,10 @@ public sealed class Api
     public Task<JsonObject> Post(string path, object? body) => Send(HttpMethod.Post, path, body);
     public Task<JsonObject> Patch(string path, object? body) => Send(HttpMethod.Patch, path, body);
 
-    /// <summary>Posts a sale; carries the submission id so a retried POST is deduped.</summary>
-    public Task<JsonObject> PostSale(object body) => Send(HttpMethod.Post, "/api/v1/sales", body,
-        r => r.Headers.TryAddWithoutValidation("Idempotency-Key", Guid.NewGuid().ToString("D")));
+    /// <summary>Posts a sale; carries the submission id so a retried POST is deduped.
+    /// The caller keeps one submission id for a sale and sends the same one on every retry.</summary>
+    public Task<JsonObject> PostSale(object body, string submissionId) => Send(HttpMethod.Post, "/api/v1/sales", body,
+        r => r.Headers.TryAddWithoutValidation("Idempotency-Key", submissionId));
 
     /// <summary>One generic request; throws ApiException on any non-2xx answer.</summary>
     private async Task<JsonObject> Send(HttpMethod method, string path, object? body,
