@@ -62,8 +62,8 @@ public sealed class Api
     // JALVIZO_API points the till at another server (the stand-in in stubs/PosServer).
     public static readonly string Base = Environment.GetEnvironmentVariable("JALVIZO_API") ?? "https://pos-api.example";
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
-    SecureStore hw;
-    public Api(SecureStore store) { hw = store; }
+    SecureStore _store;
+    public Api(SecureStore store) { _store = store; }
 
     public Task<JsonObject> Get(string path) => Send(HttpMethod.Get, path, null);
     public Task<JsonObject> Post(string path, JsonObject? body = null) =>
@@ -74,8 +74,8 @@ public sealed class Api
         using var req = new HttpRequestMessage(method, Base + path);
         req.Headers.Add("x-ixrovia-app", "windows:" + Version);
         req.Headers.Add("Accept", "application/json");
-        if (hw.SessionToken is { } t) req.Headers.Add("Authorization", "Bearer " + t);
-        if (hw.DeviceToken is { } d) req.Headers.Add("x-ixrovia-device", d);
+        if (_store.SessionToken is { } t) req.Headers.Add("Authorization", "Bearer " + t);
+        if (_store.DeviceToken is { } d) req.Headers.Add("x-ixrovia-device", d);
         if (body != null)
             req.Content = new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json");
         HttpResponseMessage res;
@@ -84,7 +84,7 @@ public sealed class Api
         var text = await res.Content.ReadAsStringAsync();
         JsonObject json;
         try { json = JsonNode.Parse(text) as JsonObject ?? new(); } catch { json = new(); }
-        if (json["deviceToken"]?.GetValue<string>() is { Length: > 0 } dt) hw.DeviceToken = dt;
+        if (json["deviceToken"]?.GetValue<string>() is { Length: > 0 } dt) _store.DeviceToken = dt;
         if (!res.IsSuccessStatusCode)
         {
             var err = json["error"] as JsonObject;

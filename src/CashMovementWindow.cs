@@ -17,11 +17,11 @@ public sealed class CashMovementWindow : DialogBase
     public CashMovementWindow(long inDrawerCents, List<string> reasons, bool blindClose) : base("Cash in / out", 420)
     {
         Heading("Cash in / out");
-        var outb = Add(new RadioButton { Content = "Cash out — remove a note", GroupName = "ct" });
-        var inn = Add(new RadioButton { Content = "Cash in — add a note", GroupName = "ct" });
-        outb.Checked += (_, _) => Type = "PAYOUT";
-        inn.Checked += (_, _) => Type = "PAYIN";
-        outb.IsChecked = true;
+        var cashOut = Add(new RadioButton { Content = "Cash out — remove a note", GroupName = "ct" });
+        var cashIn = Add(new RadioButton { Content = "Cash in — add a note", GroupName = "ct" });
+        cashOut.Checked += (_, _) => Type = "PAYOUT";
+        cashIn.Checked += (_, _) => Type = "PAYIN";
+        cashOut.IsChecked = true;
         TextBox amount = Add(new TextBox { Margin = new Thickness(0, 0, 0, 8) });
 
         var quick = new List<Button>();

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
-using WColors = System.Windows.Media.Color;
 
 namespace VelveNia;
 
@@ -29,7 +28,7 @@ public abstract class DialogBase : Window
         FontFamily = new System.Windows.Media.FontFamily("Segoe UI"); FontSize = 14;
         Foreground = TextBrush; Background = System.Windows.Media.Brushes.White;
         // Subtle ash border.
-        BorderBrush = new SolidColorBrush(WColors.FromRgb(0x3A, 0x32, 0x22));
+        BorderBrush = new SolidColorBrush(Color.FromRgb(0x3A, 0x32, 0x22));
         BorderThickness = new Thickness(1);
         // Never overflow the work area.
         MaxHeight = SystemParameters.WorkArea.Height - 32;
@@ -38,7 +37,7 @@ public abstract class DialogBase : Window
         _title = new TextBlock { FontSize = 19, FontWeight = FontWeights.SemiBold,
             Foreground = System.Windows.Media.Brushes.White,   // brushes don't inherit
             TextTrimming = TextTrimming.CharacterEllipsis };
-        _subtitle = new TextBlock { FontSize = 12.5, Foreground = new SolidColorBrush(WColors.FromRgb(0xCF, 0xC8, 0xB8)),
+        _subtitle = new TextBlock { FontSize = 12.5, Foreground = new SolidColorBrush(Color.FromRgb(0xCF, 0xC8, 0xB8)),
             TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 3, 0, 0), Visibility = Visibility.Collapsed };
         Heading(title);
 
@@ -53,10 +52,10 @@ public abstract class DialogBase : Window
         close.Click += (_, _) => Close();
         // A gold tick above the title — quiet brand tell.
         var eyebrow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
-        eyebrow.Children.Add(new Border { Width = 3, Height = 12, Background = new SolidColorBrush(WColors.FromRgb(0xDC, 0xBD, 0x6A)),
+        eyebrow.Children.Add(new Border { Width = 3, Height = 12, Background = new SolidColorBrush(Color.FromRgb(0xDC, 0xBD, 0x6A)),
             CornerRadius = new CornerRadius(1.5), Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center });
         eyebrow.Children.Add(new TextBlock { Text = "JALVIZO", FontSize = 11, FontWeight = FontWeights.SemiBold,
-            Foreground = new SolidColorBrush(WColors.FromRgb(0xDC, 0xBD, 0x6A)) });
+            Foreground = new SolidColorBrush(Color.FromRgb(0xDC, 0xBD, 0x6A)) });
         var titleStack = new StackPanel();
         titleStack.Children.Add(eyebrow);
         titleStack.Children.Add(_title);
@@ -68,12 +67,12 @@ public abstract class DialogBase : Window
 
         // Darker band with a gold hairline under it — gives the popup an instant hierarchy.
         var goldLine = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
-        goldLine.GradientStops.Add(new GradientStop(WColors.FromRgb(0x8F, 0x6C, 0x22), 0));
-        goldLine.GradientStops.Add(new GradientStop(WColors.FromRgb(0xDC, 0xBD, 0x6A), 0.5));
-        goldLine.GradientStops.Add(new GradientStop(WColors.FromRgb(0x8F, 0x6C, 0x22), 1));
+        goldLine.GradientStops.Add(new GradientStop(Color.FromRgb(0x8F, 0x6C, 0x22), 0));
+        goldLine.GradientStops.Add(new GradientStop(Color.FromRgb(0xDC, 0xBD, 0x6A), 0.5));
+        goldLine.GradientStops.Add(new GradientStop(Color.FromRgb(0x8F, 0x6C, 0x22), 1));
         var headerBand = new Border
         {
-            Background = new LinearGradientBrush(WColors.FromRgb(0x11, 0x10, 0x0D), WColors.FromRgb(0x23, 0x1C, 0x10), 0),
+            Background = new LinearGradientBrush(Color.FromRgb(0x11, 0x10, 0x0D), Color.FromRgb(0x23, 0x1C, 0x10), 0),
             BorderBrush = goldLine, BorderThickness = new Thickness(0, 0, 0, 3), Padding = new Thickness(26, 16, 14, 16), Child = header
         };
         // Drag from anywhere on the header band.
@@ -86,8 +85,8 @@ public abstract class DialogBase : Window
         fp.Children.Add(_footerEnd);
         _footer = new Border
         {
-            Background = new SolidColorBrush(WColors.FromRgb(0xF7, 0xF5, 0xF0)),
-            BorderBrush = new SolidColorBrush(WColors.FromRgb(0xE8, 0xE3, 0xD8)), BorderThickness = new Thickness(0, 1, 0, 0),
+            Background = new SolidColorBrush(Color.FromRgb(0xF7, 0xF5, 0xF0)),
+            BorderBrush = new SolidColorBrush(Color.FromRgb(0xE8, 0xE3, 0xD8)), BorderThickness = new Thickness(0, 1, 0, 0),
             Padding = new Thickness(20, 14, 20, 14), Child = fp, Visibility = Visibility.Collapsed
         };
 
@@ -131,8 +130,8 @@ public abstract class DialogBase : Window
 
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
 
-    protected static readonly System.Windows.Media.Brush TextBrush = new SolidColorBrush(WColors.FromRgb(0x1A, 0x17, 0x12));
-    protected static readonly System.Windows.Media.Brush MutedBrush = new SolidColorBrush(WColors.FromRgb(0x6B, 0x65, 0x59));
+    protected static readonly System.Windows.Media.Brush TextBrush = new SolidColorBrush(Color.FromRgb(0x1A, 0x17, 0x12));
+    protected static readonly System.Windows.Media.Brush MutedBrush = new SolidColorBrush(Color.FromRgb(0x6B, 0x65, 0x59));
 
     protected TextBlock Heading(string text)
     {
@@ -189,7 +188,7 @@ public abstract class DialogBase : Window
         DockPanel.SetDock(v, Dock.Right);
         dp.Children.Add(v);
         dp.Children.Add(l);
-        if (bold) Add(new Border { Height = 1, Background = new SolidColorBrush(WColors.FromRgb(0xE8, 0xE3, 0xD8)), Margin = new Thickness(0, 6, 0, 0) });
+        if (bold) Add(new Border { Height = 1, Background = new SolidColorBrush(Color.FromRgb(0xE8, 0xE3, 0xD8)), Margin = new Thickness(0, 6, 0, 0) });
         Add(dp);
     }
 }

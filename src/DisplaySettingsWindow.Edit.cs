@@ -24,8 +24,8 @@ partial class DisplaySettingsWindow
 
     private void UpdateEffective()
     {
-        _effective.Text = $"Now: {(_edit.UseSoftware(_d) ? "drawing on the CPU" : "drawing on the GPU")} · " +
-                          $"{(_edit.ReducedEffects(_d) ? "reduced effects" : "full effects")} · " +
+        _effective.Text = $"Now: {(_edit.UseSoftware(_device) ? "drawing on the CPU" : "drawing on the GPU")} · " +
+                          $"{(_edit.ReducedEffects(_device) ? "reduced effects" : "full effects")} · " +
                           $"{(_edit.FollowSystem ? "follows Windows resolution and scale" : "fit to screen")} · " +
                           $"zoom {_edit.ScalePercent}% · shape {_edit.ShapeLabel}";
     }

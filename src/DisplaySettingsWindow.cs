@@ -15,7 +15,7 @@ public sealed partial class DisplaySettingsWindow : DialogBase
     private readonly DisplaySettings _original;
     private readonly DisplaySettings _edit;
     private readonly Action<DisplaySettings> _preview;
-    private readonly DeviceInfo _d;
+    private readonly DeviceInfo _device;
     private readonly ComboBox _mode, _shape, _scale, _columns, _render, _effects, _gpu;
     private readonly CheckBox _full;
     private readonly TextBlock _effective;
@@ -25,7 +25,7 @@ public sealed partial class DisplaySettingsWindow : DialogBase
     {
         _original = DisplaySettings.Current.Clone();
         _edit = DisplaySettings.Current.Clone();
-        _d = DeviceInfo.Refresh();
+        _device = DeviceInfo.Refresh();
         _effective = new TextBlock { FontSize = 12, Foreground = MutedBrush, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
         _loading = true;
         _preview = preview;
@@ -34,7 +34,7 @@ public sealed partial class DisplaySettingsWindow : DialogBase
         Subtitle("Jalvizo follows this PC's Windows display (System › Display › Display resolution and Scale). "
                + "Adjust it to suit you: changes show straight away on the screen behind, and Save keeps them on this PC.");
 
-        var primary = _d.Monitors.FirstOrDefault(m => m.Primary) ?? _d.Monitors.FirstOrDefault();
+        var primary = _device.Monitors.FirstOrDefault(m => m.Primary) ?? _device.Monitors.FirstOrDefault();
 
         var monitor = Card();
         var head = new DockPanel();
@@ -49,14 +49,14 @@ public sealed partial class DisplaySettingsWindow : DialogBase
         left.Children.Add(new TextBlock
         {
             Text = primary == null ? "Not detected" : $"{primary.Width} × {primary.Height}  ·  Scale {primary.Scale * 100:0}%  ·  {primary.Hz} Hz"
-                 + (_d.Touch ? "  ·  touch" : ""),
+                 + (_device.Touch ? "  ·  touch" : ""),
             FontSize = 20, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 2, 0, 0)
         });
         left.Children.Add(new TextBlock
         {
             Text = primary == null ? ""
                  : $"Workspace {primary.EffectiveWidth:0} × {primary.EffectiveHeight:0} after Windows scaling"
-                 + (_d.Monitors.Count > 1 ? $"  ·  {_d.Monitors.Count} screens connected" : ""),
+                 + (_device.Monitors.Count > 1 ? $"  ·  {_device.Monitors.Count} screens connected" : ""),
             FontSize = 12.5, Foreground = MutedBrush, Margin = new Thickness(0, 2, 0, 0)
         });
         head.Children.Add(left);
@@ -118,7 +118,7 @@ public sealed partial class DisplaySettingsWindow : DialogBase
         var performance = Card();
         _render = Choice(performance, "Graphics rendering",
             "GPU uses DirectX on Intel, AMD or NVIDIA graphics. CPU only is a safe mode for old or faulty drivers (flicker, black or frozen screen).",
-            (RenderChoice.Auto, _d.RenderTier >= 2 && !_d.NoGpuDriver ? "Auto: GPU on this PC (recommended)" : "Auto: CPU on this PC (no GPU acceleration found)"),
+            (RenderChoice.Auto, _device.RenderTier >= 2 && !_device.NoGpuDriver ? "Auto: GPU on this PC (recommended)" : "Auto: CPU on this PC (no GPU acceleration found)"),
             (RenderChoice.Gpu, "GPU: hardware acceleration (DirectX)"),
             (RenderChoice.Cpu, "CPU only: compatibility mode"));
         _effects = Choice(performance, "Visual effects",
@@ -127,7 +127,7 @@ public sealed partial class DisplaySettingsWindow : DialogBase
             (EffectsChoice.Full, "Full: shadows and depth"),
             (EffectsChoice.Reduced, "Reduced: flat and fastest"));
         _gpu = Choice(performance, "Graphics card in use",
-            _d.Hybrid ? "This PC has two graphics processors. Power saving uses the built-in Intel / AMD graphics; High performance uses the dedicated AMD Radeon / NVIDIA card. Applies after reopening Jalvizo."
+            _device.Hybrid ? "This PC has two graphics processors. Power saving uses the built-in Intel / AMD graphics; High performance uses the dedicated AMD Radeon / NVIDIA card. Applies after reopening Jalvizo."
                       : "Only matters on PCs with two graphics processors (built-in plus a dedicated card). Applies after reopening Jalvizo.",
             (GpuPreference.Windows, "Let Windows decide"),
             (GpuPreference.PowerSaving, "Power saving: built-in graphics"),
@@ -141,22 +141,22 @@ public sealed partial class DisplaySettingsWindow : DialogBase
 
         Section("This PC", "\uE7F8");
         var about = Card();
-        InfoRow(about, "Processor", $"{_d.CpuName}  ·  {_d.Threads} threads", Badge(_d.CpuVendor));
-        foreach (var g in _d.Gpus)
+        InfoRow(about, "Processor", $"{_device.CpuName}  ·  {_device.Threads} threads", Badge(_device.CpuVendor));
+        foreach (var g in _device.Gpus)
         {
             InfoRow(about, "Graphics", g.Name + (g.VramBytes > 0 ? "  ·  " + DeviceInfo.Size(g.VramBytes) : "")
                 + (g.Driver.Length > 0 ? "  ·  driver " + g.Driver : ""), Badge(g.Vendor));
         }
-        if (_d.Gpus.Count == 0) InfoRow(about, "Graphics", "Not detected", null);
-        InfoRow(about, "Acceleration", _d.RenderLabel + (_d.RemoteSession ? "  ·  Remote Desktop" : ""), null);
-        InfoRow(about, "Memory", $"{_d.RamGb:0.#} GB", null);
-        InfoRow(about, "Windows", $"{_d.OsName}  ·  {_d.OsArch}  ·  app {_d.AppArch}" + (_d.Emulated ? " (emulated)" : ""), null);
-        foreach (var m in _d.Monitors)
+        if (_device.Gpus.Count == 0) InfoRow(about, "Graphics", "Not detected", null);
+        InfoRow(about, "Acceleration", _device.RenderLabel + (_device.RemoteSession ? "  ·  Remote Desktop" : ""), null);
+        InfoRow(about, "Memory", $"{_device.RamGb:0.#} GB", null);
+        InfoRow(about, "Windows", $"{_device.OsName}  ·  {_device.OsArch}  ·  app {_device.AppArch}" + (_device.Emulated ? " (emulated)" : ""), null);
+        foreach (var m in _device.Monitors)
             InfoRow(about, m.Name, $"{m.Width} × {m.Height}  ·  {m.Hz} Hz  ·  {m.Scale * 100:0}% scale" + (m.Primary ? "  ·  main" : ""), null);
 
         Section("System check", "\uE9D9");
         var check = Card();
-        foreach (var c in _d.Checks()) CheckRow(check, c);
+        foreach (var c in _device.Checks()) CheckRow(check, c);
 
         Load(_edit);
         _loading = false;
@@ -164,11 +164,11 @@ public sealed partial class DisplaySettingsWindow : DialogBase
 
         FooterStart(Btn("Copy system info", false, (_, _) =>
         {
-            try { Clipboard.SetText(_d.Summary()); System.Windows.MessageBox.Show(this, Loc.Tx("System info copied. Paste it into your message to Jalvizo support."), Loc.Tx("Display settings"), MessageBoxButton.OK, MessageBoxImage.Information); }
+            try { Clipboard.SetText(_device.Summary()); System.Windows.MessageBox.Show(this, Loc.Tx("System info copied. Paste it into your message to Jalvizo support."), Loc.Tx("Display settings"), MessageBoxButton.OK, MessageBoxImage.Information); }
             catch { }
         }), Btn("Reset to Windows", false, (_, _) =>
         {
-            var recommended = DisplaySettings.Recommend(_d);
+            var recommended = DisplaySettings.Recommend(_device);
             recommended.StartFullScreen = _edit.StartFullScreen;
             Load(recommended);
             Changed();

@@ -373,10 +373,10 @@ public partial class MainWindow : Window
         UpdateText.Text = "Downloading Jalvizo " + _update.Version + "…";
         try
         {
-            var msi = await Updater.Download(_update,
+            var installer = await Updater.Download(_update,
                 new Progress<double>(p => UpdateProgress.Value = p));
             UpdateText.Text = "Installing… Jalvizo will reopen by itself.";
-            Updater.Install(msi);
+            Updater.Install(installer);
             Application.Current.Shutdown();
         }
         catch (Exception ex)
@@ -470,11 +470,11 @@ public partial class MainWindow : Window
                 ? $"EOD POS done · shift {Pos.Str(result, "number")} · {totals}. This counter is closed for today. A manager now runs EOD in the portal (Back office › End of day)."
                 : $"EOS done · shift {Pos.Str(result, "number")} · {totals}. Next staff member: sign in and count the float (Float Money) to start.";
             // The shift report is printed, or shown when no printer takes it.
-            if (result["slip"] is JsonObject sLip
-                && Pos.Str(sLip, "text") is { } sTxt)
+            if (result["slip"] is JsonObject slip
+                && Pos.Str(slip, "text") is { } slipText)
             {
-                var sTitle = Pos.Str(sLip, "title") ?? "Shift report";
-                if (!Receipts.Print(sTxt, sTitle)) new ReportPreviewWindow(sTitle, sTxt) { Owner = this }.ShowDialog();
+                var slipTitle = Pos.Str(slip, "title") ?? "Shift report";
+                if (!Receipts.Print(slipText, slipTitle)) new ReportPreviewWindow(slipTitle, slipText) { Owner = this }.ShowDialog();
             }
             try { await _api.Post("/api/v1/auth/logout", null); } catch { /* the counter is closed either way */ }
             _heartbeat.Stop();
@@ -594,12 +594,12 @@ public partial class MainWindow : Window
         var state = ClockButton.Tag as string ?? "out";
         if (state == "out") { await ClockDo("in"); return; }
         var menu = new ContextMenu { PlacementTarget = ClockButton, Placement = PlacementMode.Bottom };
-        var brk = new MenuItem { Header = state == "break" ? "End break" : "Start break" };
-        brk.Click += async (_, _) => await ClockDo(state == "break" ? "resume" : "break");
-        var out_ = new MenuItem { Header = "Clock out", Foreground = (Brush)FindResource("Danger") };
-        out_.Click += async (_, _) => await ClockDo("out");
-        menu.Items.Add(brk);
-        menu.Items.Add(out_);
+        var breakItem = new MenuItem { Header = state == "break" ? "End break" : "Start break" };
+        breakItem.Click += async (_, _) => await ClockDo(state == "break" ? "resume" : "break");
+        var clockOut = new MenuItem { Header = "Clock out", Foreground = (Brush)FindResource("Danger") };
+        clockOut.Click += async (_, _) => await ClockDo("out");
+        menu.Items.Add(breakItem);
+        menu.Items.Add(clockOut);
         menu.IsOpen = true;
     }
 
@@ -1100,8 +1100,8 @@ public partial class MainWindow : Window
     /// </summary>
     private void PriceCheck()
     {
-        var whatever = SearchBox.Text.Trim();
-        var win = new PriceCheckWindow(_api, whatever.Length > 0 ? whatever : null) { Owner = this };
+        var typed = SearchBox.Text.Trim();
+        var win = new PriceCheckWindow(_api, typed.Length > 0 ? typed : null) { Owner = this };
         if (!win.ShowDialog().GetValueOrDefault()) return;
         if (win.AddProductId != null)
         {
@@ -1782,11 +1782,11 @@ public partial class MainWindow : Window
                 var tag = (Method)((FrameworkElement)b).Tag;
                 if (tag == Method.Fpx)
                     b.Visibility = onlineReady ? Visibility.Visible : Visibility.Collapsed;
-                var active2 = tag == _method;
-                b.Background = active2 ? new SolidColorBrush(Color.FromRgb(251, 247, 236)) : (Brush)FindResource("Slate50");
-                b.BorderBrush = active2 ? (Brush)FindResource("Indigo") : (Brush)FindResource("Slate200");
-                b.BorderThickness = new Thickness(active2 ? 2 : 1);
-                b.FontWeight = active2 ? FontWeights.SemiBold : FontWeights.Normal;
+                var chosen = tag == _method;
+                b.Background = chosen ? new SolidColorBrush(Color.FromRgb(251, 247, 236)) : (Brush)FindResource("Slate50");
+                b.BorderBrush = chosen ? (Brush)FindResource("Indigo") : (Brush)FindResource("Slate200");
+                b.BorderThickness = new Thickness(chosen ? 2 : 1);
+                b.FontWeight = chosen ? FontWeights.SemiBold : FontWeights.Normal;
             }
         }
         SplitList.Children.Clear();

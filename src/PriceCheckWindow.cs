@@ -132,8 +132,8 @@ public sealed class PriceCheckWindow : DialogBase
 
 		var rows = new DockPanel();
 		var priceBox = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(16, 0, 0, 0) };
-		var kindDistinct = vs.Count > 0 && vs.Select(v => Pos.Long(v, "priceCents")).Distinct().Count() > 1;
-		var caption = kindDistinct ? "FROM" : "PRICE";
+		var pricesDiffer = vs.Count > 0 && vs.Select(v => Pos.Long(v, "priceCents")).Distinct().Count() > 1;
+		var caption = pricesDiffer ? "FROM" : "PRICE";
 		var minPrice = vs.Count > 0 ? vs.Min(v => Pos.Long(v, "priceCents")) : Pos.Long(p, "priceCents");
 		priceBox.Children.Add(new TextBlock { Text = caption, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = (Brush)Application.Current.FindResource("Brand"), HorizontalAlignment = HorizontalAlignment.Right });
 		priceBox.Children.Add(new TextBlock { Text = Pos.Money(minPrice), FontSize = 32, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Right });

@@ -293,7 +293,7 @@ public sealed class PrintWindow : DialogBase
         _printerInfo.Text = widthMm is null ? state : $"{state} · printable width {widthMm} mm";
 
         // The preview should look like the paper that will come out.
-        _paper.Width = widthDip is { } mm && mm < 380 ? Math.Max(mm, 220) : 300;
+        _paper.Width = widthDip is { } width && width < 380 ? Math.Max(width, 220) : 300;
     }
 
     // -------------------------------------------------------------------------

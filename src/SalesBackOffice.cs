@@ -117,7 +117,7 @@ public sealed class SaleDetailWindow : DialogBase
             Add(new TextBlock { Text = $"VOIDED · {Pos.Str(sale, "voidReason")}",
                 Foreground = Brushes.Firebrick, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 4, 0, 0) });
 
-        // The daemon sends money as integer cents everywhere,
+        // The server sends money as integer cents everywhere,
         // so format only here, at the last moment.
         foreach (var it in (sale["items"] as JsonArray ?? []).OfType<JsonObject>())
             Line($"{Pos.Long(it, "quantity")} × {Pos.Str(it, "name")}" +
@@ -278,8 +278,8 @@ public sealed class RefundWindow : DialogBase
         var reason = Add(new TextBox { MaxLength = 200, Margin = new Thickness(0, 4, 0, 6) });
 
         bool needsApproval = Pos.Bool(sale, "refundNeedsApproval");
-        var proposerApprover = new ApproverBoxes();
-        if (needsApproval) proposerApprover.AddTo(Body);
+        var approver = new ApproverBoxes();
+        if (needsApproval) approver.AddTo(Body);
 
         var error = Add(new TextBlock { Foreground = Brushes.Firebrick, TextWrapping = TextWrapping.Wrap });
 
@@ -295,10 +295,10 @@ public sealed class RefundWindow : DialogBase
                 }
                 if (lines.Count == 0) { error.Text = "Choose at least one item."; return; }
                 if (reason.Text.Trim().Length < 3) { error.Text = "State the reason for the refund."; return; }
-                if (needsApproval && !proposerApprover.Valid) { error.Text = "Enter the manager's Employee ID and approval PIN."; return; }
+                if (needsApproval && !approver.Valid) { error.Text = "Enter the manager's Employee ID and approval PIN."; return; }
 
-                string[] daemonMethods = { "CASH", "CARD", "DUITNOW_QR", "EWALLET" };
-                string method = daemonMethods[Math.Max(0, methods.SelectedIndex)];
+                string[] methodCodes = { "CASH", "CARD", "DUITNOW_QR", "EWALLET" };
+                string method = methodCodes[Math.Max(0, methods.SelectedIndex)];
                 try
                 {
                     await api.Post($"/api/v1/sales/{Pos.Str(sale, "id")}/refund", new JsonObject
@@ -307,8 +307,8 @@ public sealed class RefundWindow : DialogBase
                         ["method"] = method,
                         ["restock"] = restock.IsChecked == true,
                         ["reason"] = reason.Text.Trim(),
-                        ["approverId"] = needsApproval ? proposerApprover.Id.Text.Trim() : null,
-                        ["approvalPin"] = needsApproval ? proposerApprover.Pin.Password : null,
+                        ["approverId"] = needsApproval ? approver.Id.Text.Trim() : null,
+                        ["approvalPin"] = needsApproval ? approver.Pin.Password : null,
                     });
                     DialogResult = true;
                 }
