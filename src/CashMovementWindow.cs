@@ -29,8 +29,7 @@ public sealed class CashMovementWindow : DialogBase
             quick.Add(Btn((n / 100m).ToString("0.00"), false, (_, _) => amount.Text = (n / 100m).ToString("0.00")));
         FooterStart(quick.ToArray());
 
-        ComboBox reason = Add(new ComboBox { ItemsSource = reasons, IsEditable = reasons.Count == 0, Margin = new Thickness(0, 0, 0, 8) });
-        _reason = reason;
+        _reason = Add(new ComboBox { ItemsSource = reasons, IsEditable = reasons.Count == 0, Margin = new Thickness(0, 0, 0, 8) });
 
         TextBlock error = Add(new TextBlock { Foreground = System.Windows.Media.Brushes.Firebrick });
 

@@ -55,7 +55,7 @@ public sealed class CustomerDisplayWindow : Window
 
     public CustomerDisplayWindow(string shop)
     {
-        _root = new() { };
+        _root = new();
         _shopText = Text(28, FontWeights.SemiBold, White);
         _outletText = Text(14, FontWeights.Normal, Gold);
         _clock = Text(26, FontWeights.SemiBold, White);
@@ -64,8 +64,8 @@ public sealed class CustomerDisplayWindow : Window
         _customer = Text(19, FontWeights.SemiBold, White);
         _points = Text(13, FontWeights.Normal, Green);
         _footerRight = Text(12, FontWeights.Normal, Faint);
-        _lines = new() { };
-        _summary = new() { };
+        _lines = new();
+        _summary = new();
         _total = Text(64, FontWeights.Bold, White);
         _count = Text(14, FontWeights.Normal, Muted);
         _save = new()
@@ -77,7 +77,7 @@ public sealed class CustomerDisplayWindow : Window
             Margin = new(0, 12, 0, 0),
         };
         _saveText = Text(17, FontWeights.SemiBold, Green);
-        _cartView = new() { };
+        _cartView = new();
         _messageView = new() { VerticalAlignment = System.Windows.VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
         _messageIcon = new()
         {
@@ -154,9 +154,9 @@ public sealed class CustomerDisplayWindow : Window
 
         // The cashier who is serving and the customer.
         var identity = new Grid { Margin = new(44, 18, 44, 0) };
-        identity.ColumnDefinitions.Add(new() { });
+        identity.ColumnDefinitions.Add(new());
         identity.ColumnDefinitions.Add(new() { Width = new(16) });
-        identity.ColumnDefinitions.Add(new() { });
+        identity.ColumnDefinitions.Add(new());
         identity.Children.Add(InfoChip("\uE77B", "SERVED BY", _cashier, null));
         var customerChip = InfoChip("\uE716", "CUSTOMER", _customer, _points);
         Grid.SetColumn(customerChip, 2);
@@ -233,9 +233,9 @@ public sealed class CustomerDisplayWindow : Window
         SizeChanged += (_, _) =>
         {
             if (ActualWidth <= 0 || ActualHeight <= 0) return;
-            double width = Math.Max(1100, ((FrameworkElement)Content).ActualWidth);
-            double height = Math.Max(640, ((FrameworkElement)Content).ActualHeight);
-            double aspect = ((FrameworkElement)Content).ActualWidth / Math.Max(1, ((FrameworkElement)Content).ActualHeight);
+            double width = Math.Max(1100, board.ActualWidth);
+            double height = Math.Max(640, board.ActualHeight);
+            double aspect = board.ActualWidth / Math.Max(1, board.ActualHeight);
             if (width / height > aspect) height = width / aspect; else width = height * aspect;
             _root.Width = Math.Round(width); _root.Height = Math.Round(height);
         };
@@ -412,7 +412,7 @@ public sealed class CustomerDisplayWindow : Window
     private static Grid TableRow(UIElement item, TextBlock qty, TextBlock amount)
     {
         var row = new Grid();
-        row.ColumnDefinitions.Add(new() { });
+        row.ColumnDefinitions.Add(new());
         row.ColumnDefinitions.Add(new() { Width = new(90) });
         row.ColumnDefinitions.Add(new() { Width = new(170) });
         qty.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;

@@ -28,7 +28,7 @@ public sealed class CustomerWindow : DialogBase
             try
             {
                 JsonObject r = await api.Get("/api/v1/customers?q=" + Uri.EscapeDataString(q));
-                var found = ((r["customers"] as JsonArray ?? []).Select(x => Customer.From(x!)).ToList());
+                var found = (r["customers"] as JsonArray ?? []).Select(x => Customer.From(x!)).ToList();
                 status.Text = found.Count == 0 ? "No customer found." : "";
                 foreach (Customer c in found)
                 {

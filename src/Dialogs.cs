@@ -250,7 +250,7 @@ public sealed class SaleWindow : DialogBase
         Line("Receipt", number);
         Line("Paid by", method);
         Line("Total", Pos.Money(total), emphasis: true);
-        if (tendered is not null) Line("Received", Pos.Money((long)tendered));
+        if (tendered is not null) Line("Received", Pos.Money(tendered.Value));
         if (change is not null) Line("Change", Pos.Money(change.Value), emphasis: true, brush: Brushes.SeaGreen);
 
         var status = Add(new TextBlock { Foreground = Brushes.SlateGray, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) });

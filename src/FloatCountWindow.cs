@@ -46,6 +46,6 @@ public sealed class FloatCountWindow : DialogBase
                 foreach (var d in Denoms) Counts[d.ToString()] = long.TryParse(boxes[d].Text, out var c) ? c : 0L;
                 DialogResult = true;
             }));
-        Loaded += (_, _) => boxes[10000].Focus();
+        Loaded += (_, _) => boxes[Denoms[0]].Focus();
     }
 }

@@ -127,7 +127,7 @@ namespace VelveNia
             string regex = "^" + string.Join("(.*?)", parts.Select(Regex.Escape)) + "$";
             string gap = parts.OrderByDescending(p => p.Length).First();
 
-            int[] order = Regex.Matches(en, @"\{(\d)\}").Select(m => int.Parse(m.Groups[1].Value)).ToList().ToArray();
+            int[] order = Regex.Matches(en, @"\{(\d)\}").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
             string format = Regex.Replace(ms, @"\{(\d)\}", m =>
             {
                 int rank = Array.IndexOf(order, int.Parse(m.Groups[1].Value));

@@ -116,7 +116,7 @@ public partial class MainWindow : Window
                 Margin = new Thickness(2),
                 Padding = new Thickness(2, 8, 2, 8)
             };
-            b.Click += (_, _) => TenderedBox.Text = amount == null ? "" : ((decimal)(amount.Value / 100M)).ToString("0.00");
+            b.Click += (_, _) => TenderedBox.Text = amount == null ? "" : (amount.Value / 100M).ToString("0.00");
             QuickCashPanel.Children.Add(b);
         }
 
@@ -525,13 +525,12 @@ public partial class MainWindow : Window
         JsonObject? res = null;
         await Busy(async () =>
         {
-            var r = await _api.Post("/api/v1/shift/movement", new JsonObject
+            res = await _api.Post("/api/v1/shift/movement", new JsonObject
             {
                 ["type"] = dlg.Type,
                 ["amountCents"] = dlg.AmountCents,
                 ["reason"] = dlg.Reason
             });
-            res = r;
             await Refresh();
         });
         var mv = res?["movement"] as JsonObject;
@@ -1055,7 +1054,7 @@ public partial class MainWindow : Window
                 if (MessageBox.Show(this, Loc.Tx("Void all items and cancel this sale?"), Loc.Tx("Void all"),
                     MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) break;
                 Guarded("cancel_sale", $"{_cart.Count} line{(_cart.Count == 1 ? "" : "s")}",
-                    _cart.Sum(l => l.Unit * (long)l.Qty), () => { _cart.Clear(); ResetSale(); RenderCart(); });
+                    _cart.Sum(l => l.Unit * l.Qty), () => { _cart.Clear(); ResetSale(); RenderCart(); });
                 break;
             case "staff": StaffPurchase(); break;
             case "cash": Cash_Click(this, new RoutedEventArgs()); break;
@@ -1148,7 +1147,7 @@ public partial class MainWindow : Window
     }
 
     private List<string> Reasons(string kind) => (_me?["reasons"]?[kind] as JsonArray ?? [])
-        .Select(x => x is JsonValue v && v.TryGetValue<string>(out var s) ? s : "").Where(t => t.Length > 0).ToList() ?? [];
+        .Select(x => x is JsonValue v && v.TryGetValue<string>(out var s) ? s : "").Where(t => t.Length > 0).ToList();
 
     /// <summary>
     /// Adds the approver's ID and PIN when the dialog collected them.
@@ -1609,29 +1608,29 @@ public partial class MainWindow : Window
         var units = _cart.Sum(l => l.Qty);
         ItemsText.Text = units == 0 ? "" : $"{units} item{(units == 1 ? "" : "s")}";
         var selectedLine = Selected;
-        ((Button)_keys["void"]).IsEnabled = selectedLine != null;
-        ((Button)_keys["last"]).IsEnabled = _cart.Count > 0;
-        ((Button)_keys["all"]).IsEnabled = _cart.Count > 0;
-        ((Button)_keys["discount"]).IsEnabled = _cart.Count > 0 && _staff == null;
-        ((Button)_keys["staff"]).IsEnabled = _cart.Count > 0 && Counter("staffPurchase")
+        _keys["void"].IsEnabled = selectedLine != null;
+        _keys["last"].IsEnabled = _cart.Count > 0;
+        _keys["all"].IsEnabled = _cart.Count > 0;
+        _keys["discount"].IsEnabled = _cart.Count > 0 && _staff == null;
+        _keys["staff"].IsEnabled = _cart.Count > 0 && Counter("staffPurchase")
             && Pos.Long(_me, "staffDiscountBps") > 0;
-        ((Button)_keys["cash"]).IsEnabled = Counter("cashMovement") && _me?["shift"] is JsonObject;
-        ((Button)_keys["float"]).IsEnabled = Pos.Bool(_me, "needsFloat");
+        _keys["cash"].IsEnabled = Counter("cashMovement") && _me?["shift"] is JsonObject;
+        _keys["float"].IsEnabled = Pos.Bool(_me, "needsFloat");
         LayoutKeys();
-        ((Button)_keys["price"]).IsEnabled = selectedLine != null && _staff == null;
-        ((Button)_keys["return"]).IsEnabled = _cart.Count > 0 && _staff == null;
+        _keys["price"].IsEnabled = selectedLine != null && _staff == null;
+        _keys["return"].IsEnabled = _cart.Count > 0 && _staff == null;
         _keyLabels["staff"].Text = _staff == null ? "Staff" : "Staff ✓";
-        ((Button)_keys["hold"]).IsEnabled = _cart.Count > 0;
-        ((Button)_keys["minus"]).IsEnabled = selectedLine is { Qty: > 1 };
-        ((Button)_keys["plus"]).IsEnabled = selectedLine != null;
-        ((Button)_keys["recall"]).IsEnabled = _held.Count > 0;
+        _keys["hold"].IsEnabled = _cart.Count > 0;
+        _keys["minus"].IsEnabled = selectedLine is { Qty: > 1 };
+        _keys["plus"].IsEnabled = selectedLine != null;
+        _keys["recall"].IsEnabled = _held.Count > 0;
         _keyLabels["recall"].Text = _held.Count > 0 ? $"Recall ({_held.Count})" : "Recall";
         // A tile turns gold while it is working, so the cashier sees a discount on the bill without opening it.
-        ((Button)_keys["discount"]).Background = _discount == null ? Brushes.White : (Brush)FindResource("GoldSoft");
-        ((Button)_keys["discount"]).BorderBrush = _discount == null ? (Brush)FindResource("Line") : (Brush)FindResource("Gold");
+        _keys["discount"].Background = _discount == null ? Brushes.White : (Brush)FindResource("GoldSoft");
+        _keys["discount"].BorderBrush = _discount == null ? (Brush)FindResource("Line") : (Brush)FindResource("Gold");
         _keyLabels["discount"].Text = _discount == null ? "Discount" : "Discount ✓";
-        ((Button)_keys["float"]).Background = Pos.Bool(_me, "needsFloat") ? (Brush)FindResource("GoldSoft") : Brushes.White;
-        ((Button)_keys["float"]).BorderBrush = Pos.Bool(_me, "needsFloat") ? (Brush)FindResource("Gold") : (Brush)FindResource("Line");
+        _keys["float"].Background = Pos.Bool(_me, "needsFloat") ? (Brush)FindResource("GoldSoft") : Brushes.White;
+        _keys["float"].BorderBrush = Pos.Bool(_me, "needsFloat") ? (Brush)FindResource("Gold") : (Brush)FindResource("Line");
 
         CustomerText.Text = _customer is { } c ? $"{c.Name}{(c.Phone == null ? "" : " · " + c.Phone)} · {c.LoyaltyPoints} pts" : "Customer (optional) · F8";
         CustomerText.Foreground = _customer == null ? (Brush)FindResource("Slate500") : (Brush)FindResource("Slate900");
@@ -1652,7 +1651,7 @@ public partial class MainWindow : Window
         DiscountText.Text = "−" + Pos.Money(t.Discount);
         // The service charge row shows only when the shop charges one.
         ServiceRow.Visibility = ServiceBps > 0 ? Visibility.Visible : Visibility.Collapsed;
-        ServiceCheck.Content = $"Service charge {(decimal)ServiceBps / 100M:0.##}%";
+        ServiceCheck.Content = $"Service charge {ServiceBps / 100M:0.##}%";
         ServiceCheck.IsChecked = _serviceOn;
         ServiceText.Text = Pos.Money(t.Service);
         TaxText.Text = Pos.Money(t.Tax);
@@ -1713,7 +1712,7 @@ public partial class MainWindow : Window
         var remaining = CurrentTotals(_method == Method.Cash, ActiveSplits).BeforeRounding
             - ActiveSplits.Sum(s => s.AmountCents);
         // One cent is left to pay by a different method.
-        SplitAmountBox.Text = ((decimal)Math.Min(_customer.LoyaltyPoints, Math.Max(0L, remaining - 1)) / 100M).ToString("0.00");
+        SplitAmountBox.Text = (Math.Min(_customer.LoyaltyPoints, Math.Max(0L, remaining - 1)) / 100M).ToString("0.00");
         SplitBox.Visibility = Visibility.Visible;
         SplitAmountBox.Focus();
     }
@@ -1777,9 +1776,9 @@ public partial class MainWindow : Window
         if (_method == Method.Fpx) SplitBox.Visibility = Visibility.Collapsed;
         foreach (var child in MethodPanel.Children)
         {
-            if (child is Button b and not null)
+            if (child is Button b)
             {
-                var tag = (Method)((FrameworkElement)b).Tag;
+                var tag = (Method)b.Tag;
                 if (tag == Method.Fpx)
                     b.Visibility = onlineReady ? Visibility.Visible : Visibility.Collapsed;
                 var chosen = tag == _method;

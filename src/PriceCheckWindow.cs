@@ -63,7 +63,7 @@ public sealed class PriceCheckWindow : DialogBase
 		Loaded += async (s, e) =>
 		{
 			_q.Focus();
-			if (!string.IsNullOrWhiteSpace(initial)) { _q.Text = initial!; await Lookup(initial!); }
+			if (!string.IsNullOrWhiteSpace(initial)) { _q.Text = initial; await Lookup(initial); }
 		};
 	}
 
