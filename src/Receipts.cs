@@ -11,18 +11,18 @@ namespace VelveNia;
 
 public static class Receipts
 {
-    private const int W = 32;
+    private const int Columns = 32;
 
-    private static string L(string left, string right)
+    private static string Pair(string left, string right)
     {
-        int space = W - right.Length;
+        int space = Columns - right.Length;
         return (left.Length > space - 1 ? left[..Math.Max(0, space - 1)] : left).PadRight(space) + right;
     }
 
-    private static string C(string s)
+    private static string Centre(string s)
     {
-        string t = s.Length > W ? s[..W] : s;
-        return new string(' ', (W - t.Length) / 2) + t;
+        string t = s.Length > Columns ? s[..Columns] : s;
+        return new string(' ', (Columns - t.Length) / 2) + t;
     }
 
     private static string Rm(long cents) => (cents / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
@@ -32,31 +32,31 @@ public static class Receipts
         string Copy(string label)
         {
             var b = new System.Text.StringBuilder();
-            b.AppendLine(C(Pos.Str(m, "shop") ?? ""));
-            b.AppendLine(C(Pos.Str(m, "outlet") ?? ""));
-            b.AppendLine(new string('-', W));
-            b.AppendLine(C(Pos.Str(m, "title") ?? ""));
-            b.AppendLine(new string('-', W));
-            b.AppendLine(L("Ref.", Pos.Str(m, "ref") ?? ""));
-            b.AppendLine(L("Shift no.", Pos.Str(m, "shiftNumber") ?? ""));
-            b.AppendLine(L("Counter", Pos.Str(m, "counter") ?? "-"));
-            b.AppendLine(L("Business date", string.Join("/", Enumerable.Reverse((Pos.Str(m, "businessDate") ?? "").Split('-')))));
+            b.AppendLine(Centre(Pos.Str(m, "shop") ?? ""));
+            b.AppendLine(Centre(Pos.Str(m, "outlet") ?? ""));
+            b.AppendLine(new string('-', Columns));
+            b.AppendLine(Centre(Pos.Str(m, "title") ?? ""));
+            b.AppendLine(new string('-', Columns));
+            b.AppendLine(Pair("Ref.", Pos.Str(m, "ref") ?? ""));
+            b.AppendLine(Pair("Shift no.", Pos.Str(m, "shiftNumber") ?? ""));
+            b.AppendLine(Pair("Counter", Pos.Str(m, "counter") ?? "-"));
+            b.AppendLine(Pair("Business date", string.Join("/", Enumerable.Reverse((Pos.Str(m, "businessDate") ?? "").Split('-')))));
             string created = Pos.Str(m, "createdAt") ?? "";
-            b.AppendLine(L("Date", DateTime.TryParse(created, out var d) ? d.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : created));
-            b.AppendLine(L("Staff", Pos.Str(m, "staff") ?? ""));
-            b.AppendLine(new string('-', W));
-            b.AppendLine(L(Pos.Str(m, "type") == "PAYIN" ? "Cash in" : "Cash out", Rm(Pos.Long(m, "amountCents"))));
+            b.AppendLine(Pair("Date", DateTime.TryParse(created, out var d) ? d.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : created));
+            b.AppendLine(Pair("Staff", Pos.Str(m, "staff") ?? ""));
+            b.AppendLine(new string('-', Columns));
+            b.AppendLine(Pair(Pos.Str(m, "type") == "PAYIN" ? "Cash in" : "Cash out", Rm(Pos.Long(m, "amountCents"))));
             string? reason = Pos.Str(m, "reason");
             if (reason is not null) b.AppendLine($"Reason: {reason}");
             b.AppendLine();
             b.AppendLine();
-            b.AppendLine(C("_______________"));
-            b.AppendLine(C("Signature"));
-            b.AppendLine(C(label));
+            b.AppendLine(Centre("_______________"));
+            b.AppendLine(Centre("Signature"));
+            b.AppendLine(Centre(label));
             return b.ToString();
         }
         string verb = Pos.Str(m, "type") == "PAYIN" ? "COPY WITH CASH IN" : "COPY WITH REMOVAL";
-        return Copy("DRAWER COPY") + "\n" + new string('=', W) + "\n\n"
+        return Copy("DRAWER COPY") + "\n" + new string('=', Columns) + "\n\n"
             + Copy(verb);
     }
 
@@ -64,11 +64,11 @@ public static class Receipts
     public static string Simple(string shop, string title, params IEnumerable<(string Label, string Value)> lines)
     {
         var b = new System.Text.StringBuilder();
-        b.AppendLine(C(shop));
-        b.AppendLine(new string('-', W));
-        b.AppendLine(C(title));
-        b.AppendLine(new string('-', W));
-        foreach (var (label, value) in lines) b.AppendLine(L(label, value));
+        b.AppendLine(Centre(shop));
+        b.AppendLine(new string('-', Columns));
+        b.AppendLine(Centre(title));
+        b.AppendLine(new string('-', Columns));
+        foreach (var (label, value) in lines) b.AppendLine(Pair(label, value));
         b.AppendLine();
         return b.ToString();
     }
@@ -77,46 +77,46 @@ public static class Receipts
     public static string Text(System.Text.Json.Nodes.JsonNode shop, System.Text.Json.Nodes.JsonNode r)
     {
         var b = new System.Text.StringBuilder();
-        b.AppendLine(C(Pos.Str(shop, "name") ?? ""));
+        b.AppendLine(Centre(Pos.Str(shop, "name") ?? ""));
         foreach (var line in (Pos.Str(shop, "address") ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries))
-            b.AppendLine(C(line.Trim()));
-        if (Pos.Str(shop, "phone") is { } phone) b.AppendLine(C("Tel " + phone));
-        if (Pos.Str(shop, "sstNo") is { } sst) b.AppendLine(C("SST " + sst));
-        if (Pos.Str(shop, "receiptHeader") is { } head) b.AppendLine(C(head));
-        b.AppendLine(new string('-', W));
-        b.AppendLine(L("Receipt", Pos.Str(r, "number") ?? ""));
+            b.AppendLine(Centre(line.Trim()));
+        if (Pos.Str(shop, "phone") is { } phone) b.AppendLine(Centre("Tel " + phone));
+        if (Pos.Str(shop, "sstNo") is { } sst) b.AppendLine(Centre("SST " + sst));
+        if (Pos.Str(shop, "receiptHeader") is { } head) b.AppendLine(Centre(head));
+        b.AppendLine(new string('-', Columns));
+        b.AppendLine(Pair("Receipt", Pos.Str(r, "number") ?? ""));
         string when = Pos.Str(r, "date") ?? "";
-        b.AppendLine(L("Date", DateTime.TryParse(when, out var d) ? d.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : when));
-        b.AppendLine(L("Outlet", Pos.Str(r, "outlet") ?? ""));
-        b.AppendLine(L("Cashier", Pos.Str(r, "cashier") ?? ""));
-        b.AppendLine(new string('-', W));
+        b.AppendLine(Pair("Date", DateTime.TryParse(when, out var d) ? d.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : when));
+        b.AppendLine(Pair("Outlet", Pos.Str(r, "outlet") ?? ""));
+        b.AppendLine(Pair("Cashier", Pos.Str(r, "cashier") ?? ""));
+        b.AppendLine(new string('-', Columns));
         foreach (JsonNode? raw in (r["items"] as JsonArray) ?? [])
         {
             JsonNode item = raw!;
             string name = Pos.Str(item, "name") ?? "";
-            b.AppendLine(name.Length > W ? name[..W] : name);
+            b.AppendLine(name.Length > Columns ? name[..Columns] : name);
             if (Pos.Str(item, "detail") is { } detail)
                 b.AppendLine("  " + (detail.Length > 30 ? detail[..30] : detail));
-            b.AppendLine(L($"  {Pos.Long(item, "quantity")} x {Rm(Pos.Long(item, "unitPriceCents"))}",
+            b.AppendLine(Pair($"  {Pos.Long(item, "quantity")} x {Rm(Pos.Long(item, "unitPriceCents"))}",
                 Rm(Pos.Long(item, "totalCents"))));
         }
-        b.AppendLine(new string('-', W));
-        b.AppendLine(L("Subtotal", Rm(Pos.Long(r, "subtotalCents"))));
-        if (Pos.Long(r, "discountCents") > 0) b.AppendLine(L("Discount", "-" + Rm(Pos.Long(r, "discountCents"))));
-        if (Pos.Long(r, "serviceChargeCents") > 0) b.AppendLine(L("Service charge", Rm(Pos.Long(r, "serviceChargeCents"))));
-        if (Pos.Long(r, "taxCents") > 0) b.AppendLine(L("SST", Rm(Pos.Long(r, "taxCents"))));
-        if (Pos.Long(r, "roundingCents") != 0) b.AppendLine(L("Rounding", Rm(Pos.Long(r, "roundingCents"))));
-        b.AppendLine(L("TOTAL (RM)", Rm(Pos.Long(r, "totalCents"))));
+        b.AppendLine(new string('-', Columns));
+        b.AppendLine(Pair("Subtotal", Rm(Pos.Long(r, "subtotalCents"))));
+        if (Pos.Long(r, "discountCents") > 0) b.AppendLine(Pair("Discount", "-" + Rm(Pos.Long(r, "discountCents"))));
+        if (Pos.Long(r, "serviceChargeCents") > 0) b.AppendLine(Pair("Service charge", Rm(Pos.Long(r, "serviceChargeCents"))));
+        if (Pos.Long(r, "taxCents") > 0) b.AppendLine(Pair("SST", Rm(Pos.Long(r, "taxCents"))));
+        if (Pos.Long(r, "roundingCents") != 0) b.AppendLine(Pair("Rounding", Rm(Pos.Long(r, "roundingCents"))));
+        b.AppendLine(Pair("TOTAL (RM)", Rm(Pos.Long(r, "totalCents"))));
         foreach (JsonNode? p in (r["payments"] as JsonArray) ?? [])
         {
-            b.AppendLine(L((Pos.Str(p!, "method") ?? "").Replace('_', ' '), Rm(Pos.Long(p!, "amountCents"))));
-            if (p?["tenderedCents"] is JsonValue) b.AppendLine(L("  Received", Rm(Pos.Long(p!, "tenderedCents"))));
-            if (p?["changeCents"] is JsonValue) b.AppendLine(L("  Change", Rm(Pos.Long(p!, "changeCents"))));
+            b.AppendLine(Pair((Pos.Str(p!, "method") ?? "").Replace('_', ' '), Rm(Pos.Long(p!, "amountCents"))));
+            if (p?["tenderedCents"] is JsonValue) b.AppendLine(Pair("  Received", Rm(Pos.Long(p!, "tenderedCents"))));
+            if (p?["changeCents"] is JsonValue) b.AppendLine(Pair("  Change", Rm(Pos.Long(p!, "changeCents"))));
         }
-        if (Pos.Str(r, "status") == "VOIDED") b.AppendLine(C("*** VOIDED ***"));
-        b.AppendLine(new string('-', W));
-        if (Pos.Str(shop, "receiptFooter") is { } foot) b.AppendLine(C(foot));
-        b.AppendLine(C("Digital receipt:"));
+        if (Pos.Str(r, "status") == "VOIDED") b.AppendLine(Centre("*** VOIDED ***"));
+        b.AppendLine(new string('-', Columns));
+        if (Pos.Str(shop, "receiptFooter") is { } foot) b.AppendLine(Centre(foot));
+        b.AppendLine(Centre("Digital receipt:"));
         b.Append(Pos.Str(r, "receiptUrl"));
         return b.ToString();
     }
