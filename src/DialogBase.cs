@@ -177,10 +177,8 @@ public abstract class DialogBase : Window
         _footer.Visibility = Visibility.Visible;
     }
 
-    /// <summary>A label and its value; SaleWindow calls a bold line an emphasised one.</summary>
-    protected void Line(string label, string value, bool bold = false, System.Windows.Media.Brush? brush = null, bool emphasis = false)
+    protected void Line(string label, string value, bool bold = false, System.Windows.Media.Brush? brush = null)
     {
-        bold |= emphasis;
         var dp = new DockPanel { Margin = new Thickness(0, bold ? 8 : 3, 0, 3) };
         var l = new TextBlock { Text = label, FontSize = bold ? 15 : 14, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal, Foreground = bold ? TextBrush : MutedBrush, VerticalAlignment = VerticalAlignment.Center };
         DockPanel.SetDock(l, Dock.Left);

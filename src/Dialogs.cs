@@ -249,9 +249,9 @@ public sealed class SaleWindow : DialogBase
         Heading("Payment received");
         Line("Receipt", number);
         Line("Paid by", method);
-        Line("Total", Pos.Money(total), emphasis: true);
+        Line("Total", Pos.Money(total), bold: true);
         if (tendered is not null) Line("Received", Pos.Money(tendered.Value));
-        if (change is not null) Line("Change", Pos.Money(change.Value), emphasis: true, brush: Brushes.SeaGreen);
+        if (change is not null) Line("Change", Pos.Money(change.Value), bold: true, brush: Brushes.SeaGreen);
 
         var status = Add(new TextBlock { Foreground = Brushes.SlateGray, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) });
         Row(Btn("Print receipt", false, async (_, _) =>

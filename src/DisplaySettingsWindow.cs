@@ -66,7 +66,7 @@ public sealed partial class DisplaySettingsWindow : DialogBase
         var language = Card();
         var langBox = new ComboBox { FontSize = 14, Padding = new Thickness(8, 6, 8, 6), MinWidth = 260, HorizontalAlignment = HorizontalAlignment.Left };
         foreach (var (_, name) in Loc.Languages) langBox.Items.Add(name);
-        langBox.SelectedIndex = System.Array.FindIndex(Loc.Languages, l => l.code == Loc.Saved);
+        langBox.SelectedIndex = System.Array.FindIndex(Loc.Languages, l => l.Code == Loc.Saved);
         var langNote = new TextBlock { FontSize = 12, Foreground = MutedBrush, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
         var restart = new Button { Content = "Restart Jalvizo now", Style = (Style)Application.Current.FindResource("Quiet"),
             Padding = new Thickness(14, 7, 14, 7), Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
@@ -81,7 +81,7 @@ public sealed partial class DisplaySettingsWindow : DialogBase
         langBox.SelectionChanged += (_, _) =>
         {
             if (langBox.SelectedIndex < 0) return;
-            Loc.Save(Loc.Languages[langBox.SelectedIndex].code);
+            Loc.Save(Loc.Languages[langBox.SelectedIndex].Code);
             LangChanged();
         };
         LangChanged();

@@ -24,7 +24,7 @@ namespace VelveNia
     {
         private static bool _active;
 
-        public static readonly (string code, string Name)[] Languages =
+        public static readonly (string Code, string Name)[] Languages =
         {
             ("en", "English"),
             ("ms", "Bahasa Melayu"),
