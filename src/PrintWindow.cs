@@ -18,6 +18,7 @@ public sealed class PrintWindow : DialogBase
     private readonly string _text;
     private readonly string _title;
     private readonly List<PrintQueue> _queues = new();
+    private string? _printersError; // why the printers could not be listed
 
     private readonly ComboBox _printer = new()
     {
@@ -167,6 +168,7 @@ public sealed class PrintWindow : DialogBase
 
         // ---- wire up --------------------------------------------------------
         LoadPrinters();
+        Closed += (_, _) => _queues.ForEach(q => q.Dispose());
         _printer.SelectionChanged += (_, _) => RenderPrinter();
         RenderPrinter();
         RenderCopies();
@@ -225,13 +227,18 @@ public sealed class PrintWindow : DialogBase
         try
         {
             using var server = new LocalPrintServer();
-            defaultName = LocalPrintServer.GetDefaultPrintQueue()?.FullName;
+            try
+            {
+                using var defaultQueue = server.DefaultPrintQueue;
+                defaultName = defaultQueue?.FullName;
+            }
+            catch (PrintServerException) { /* no default printer is set */ }
             _queues.AddRange(server.GetPrintQueues(new[]
             {
                 EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections
             }).OrderBy(q => q.FullName));
         }
-        catch { }
+        catch (Exception ex) { _printersError = ex.Message; }
 
         foreach (var queue in _queues)
             _printer.Items.Add(queue.FullName == defaultName ? queue.FullName + "  (default)" : queue.FullName);
@@ -267,7 +274,9 @@ public sealed class PrintWindow : DialogBase
 
         if (queue is null)
         {
-            _printerInfo.Text = "No printer is installed. Add one in Windows Settings › Bluetooth & devices › Printers & scanners.";
+            _printerInfo.Text = _printersError is null
+                ? "No printer is installed. Add one in Windows Settings › Bluetooth & devices › Printers & scanners."
+                : "The printers could not be listed: " + _printersError;
             _printButton.IsEnabled = false;
             _paper.Width = 300;
             return;
