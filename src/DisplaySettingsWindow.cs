@@ -165,7 +165,7 @@ public sealed partial class DisplaySettingsWindow : DialogBase
         FooterStart(Btn("Copy system info", false, (_, _) =>
         {
             try { Clipboard.SetText(_device.Summary()); System.Windows.MessageBox.Show(this, Loc.Tx("System info copied. Paste it into your message to Jalvizo support."), Loc.Tx("Display settings"), MessageBoxButton.OK, MessageBoxImage.Information); }
-            catch { }
+            catch (Exception ex) { System.Windows.MessageBox.Show(this, Loc.Tx($"System info was not copied: {ex.Message}"), Loc.Tx("Display settings"), MessageBoxButton.OK, MessageBoxImage.Warning); }
         }), Btn("Reset to Windows", false, (_, _) =>
         {
             var recommended = DisplaySettings.Recommend(_device);
