@@ -224,6 +224,7 @@ public partial class MainWindow : Window
     private void SignedOut(string message)
     {
         _store.SessionToken = null;
+        _heartbeat.Stop();
         ShowForm("login");
         ShowError(string.IsNullOrWhiteSpace(message) ? "Signed out. Sign in again." : message);
     }
