@@ -24,6 +24,7 @@ public sealed class PriceCheckWindow : DialogBase
 	private readonly Button _add;
 	private JsonObject? _product;
 	private string? _pickedVariantId;
+	private int _lookups; // counts lookups, so only the newest one's answer is shown
 
 	public PriceCheckWindow(Api api, string? initial = null) : base("Price check", 640)
 	{
@@ -71,6 +72,7 @@ public sealed class PriceCheckWindow : DialogBase
 	{
 		_product = null;
 		_pickedVariantId = null;
+		_lookups++;
 		_add.IsEnabled = false;
 		_result.Children.Clear();
 		_status.Visibility = Visibility.Collapsed;
@@ -82,6 +84,7 @@ public sealed class PriceCheckWindow : DialogBase
 	{
 		var q = text.Trim();
 		if (q.Length == 0 && id == null) return;
+		var lookup = ++_lookups;
 		_status.Visibility = Visibility.Collapsed;
 		_result.Children.Clear();
 		_add.IsEnabled = false;
@@ -93,10 +96,11 @@ public sealed class PriceCheckWindow : DialogBase
 				? "/api/v1/price-check?q=" + Uri.EscapeDataString(q)
 				: "/api/v1/price-check?id=" + Uri.EscapeDataString(id);
 			var res = await _api.Get(path);
+			if (lookup != _lookups) return;
 			if (res["product"] is JsonObject p) Show(p);
 			else ShowMatches(res["matches"] as JsonArray ?? new JsonArray());
 		}
-		catch (ApiException e) { _status.Text = e.Message; _status.Visibility = Visibility.Visible; }
+		catch (ApiException e) { if (lookup != _lookups) return; _status.Text = e.Message; _status.Visibility = Visibility.Visible; }
 		_q.SelectAll();
 	}
 
