@@ -478,7 +478,6 @@ public partial class MainWindow : Window
                 if (!Receipts.Print(slipText, slipTitle)) new ReportPreviewWindow(slipTitle, slipText) { Owner = this }.ShowDialog();
             }
             try { await _api.Post("/api/v1/auth/logout", null); } catch { /* the counter is closed either way */ }
-            _heartbeat.Stop();
             SignedOut(note);
         });
     }
